@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.Drawing;
+using System.IO;
 using System.Windows.Forms;
 using Xunit;
 
@@ -42,22 +43,33 @@ namespace TellaVik.Tests
         {
             using (Overlay o = new Overlay(false))
             {
-                Control icon = (Control)Overlay.Get(o.Toolbar, "iconButton");
-                MouseEventArgs left = new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0);
-                Cursor.Position = new Point(600, 400);
-                Overlay.Call(o.Toolbar, "IconMouseDown", icon, left);
-                Overlay.Call(o.Toolbar, "IconMouseUp", icon, left);
+                o.Icon("IconMouseDown", new Point(600, 400));
+                o.Icon("IconMouseUp", new Point(600, 400));
                 Assert.True(o.Toolbar.Expanded);
                 // The wide row would reach past the right edge; expanding pulls it back.
                 Assert.Equal(Native.VirtualScreen().Right, o.Toolbar.Right);
 
-                Point before = o.Toolbar.Location;
-                Overlay.Call(o.Toolbar, "IconMouseDown", icon, left);
-                Cursor.Position = new Point(500, 450);
-                Overlay.Call(o.Toolbar, "IconMouseMove", icon, left);
-                Overlay.Call(o.Toolbar, "IconMouseUp", icon, left);
-                Assert.Equal(new Point(before.X - 100, before.Y + 50), o.Toolbar.Location);
-                Assert.True(o.Toolbar.Expanded);
+                // A move under 5 px on both axes is still a click.
+                Point start = o.Toolbar.Location;
+                o.Icon("IconMouseDown", new Point(600, 400));
+                o.Icon("IconMouseMove", new Point(604, 396));
+                o.Icon("IconMouseUp", new Point(604, 396));
+                Assert.Equal(start, o.Toolbar.Location);
+                Assert.False(o.Toolbar.Expanded);
+
+                o.Icon("IconMouseDown", new Point(600, 400));
+                o.Icon("IconMouseMove", new Point(595, 400));
+                Assert.Equal(new Point(start.X - 5, start.Y), o.Toolbar.Location);
+                o.Icon("IconMouseMove", new Point(0, 0));
+                o.Icon("IconMouseUp", new Point(0, 0));
+                Assert.Equal(Point.Empty, o.Toolbar.Location);
+                Assert.False(o.Toolbar.Expanded);
+
+                Rectangle screen = Native.VirtualScreen();
+                o.Toolbar.Location = new Point(5000, 5000);
+                o.Toolbar.KeepOnScreen();
+                Assert.Equal(new Point(screen.Right - o.Toolbar.Width, screen.Bottom - o.Toolbar.Height),
+                    o.Toolbar.Location);
             }
         }
 
@@ -284,6 +296,73 @@ namespace TellaVik.Tests
                 Assert.False(o.Canvas.Visible || o.Input.Visible || o.Toolbar.Visible);
                 Assert.Empty(o.Canvas.Shapes);
                 Assert.False(o.Input.Drawing);
+            }
+        }
+
+        /// <summary>
+        /// Starts a shell script named as the process in ProbeSession's query; it runs until its
+        /// standard input is closed.
+        /// </summary>
+        private static Process StartSession(string folder, string arguments)
+        {
+            string script = Path.Combine(folder, "rustdesk.exe");
+            File.WriteAllText(script, "#!/bin/sh\nread line\n");
+            Process.Start("chmod", "+x " + script).WaitForExit();
+            ProcessStartInfo info = new ProcessStartInfo(script, arguments);
+            info.UseShellExecute = false;
+            info.RedirectStandardInput = true;
+            return Process.Start(info);
+        }
+
+        private static bool PumpUntil(Func<bool> condition)
+        {
+            for (int waited = 0; waited < 5000 && !condition(); waited += 100)
+            {
+                Overlay.Pump(100);
+            }
+            return condition();
+        }
+
+        [Fact]
+        public void WatchModeShowsTheOverlayWhileAFlaggedSessionProcessRuns()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(folder);
+            using (Overlay o = new Overlay(true))
+            using (Process unflagged = StartSession(folder, "--other"))
+            {
+                Process flagged = null;
+                try
+                {
+                    Overlay.Pump(4000);
+                    Assert.False(o.Toolbar.Visible);
+                    flagged = StartSession(folder, "--CM 1");
+                    Assert.True(PumpUntil(delegate { return o.Toolbar.Visible; }));
+                    Assert.True(o.Canvas.Visible && o.Input.Visible);
+                    o.Toolbar.SetExpanded(true);
+                    Assert.False(((Control)Overlay.Get(o.Toolbar, "hideButton")).Visible);
+                    o.Input.SetDrawing(true);
+                    o.Drag(new Point(10, 10), new Point(100, 100));
+                    flagged.StandardInput.Close();
+                    Assert.True(PumpUntil(delegate { return !o.Toolbar.Visible; }));
+                    Assert.False(o.Canvas.Visible || o.Input.Visible);
+                    Assert.Empty(o.Canvas.Shapes);
+                }
+                finally
+                {
+                    foreach (Process process in new Process[] { unflagged, flagged })
+                    {
+                        if (process != null && !process.HasExited)
+                        {
+                            process.Kill();
+                        }
+                    }
+                    if (flagged != null)
+                    {
+                        flagged.Dispose();
+                    }
+                    Directory.Delete(folder, true);
+                }
             }
         }
 

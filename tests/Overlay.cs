@@ -93,6 +93,15 @@ namespace TellaVik.Tests
             Mouse("OnMouseUp", MouseButtons.Left, points[points.Length - 1]);
         }
 
+        /// <summary>
+        /// Puts the cursor at a screen point and runs one of the toolbar's icon mouse handlers.
+        /// </summary>
+        public void Icon(string handler, System.Drawing.Point cursor)
+        {
+            Cursor.Position = cursor;
+            Call(Toolbar, handler, Get(Toolbar, "iconButton"), new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0));
+        }
+
         public void Mouse(string handler, MouseButtons button, System.Drawing.Point at)
         {
             Call(Input, handler, new MouseEventArgs(button, 1, at.X, at.Y, 0));

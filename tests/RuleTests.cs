@@ -5,8 +5,7 @@ using Xunit;
 namespace TellaVik.Tests
 {
     /// <summary>
-    /// The rules that the jobs rest on: minimum shape sizes, marker numbering, the drag threshold
-    /// and keeping the toolbar on screen.
+    /// The rules that the jobs rest on: minimum shape sizes and marker numbering.
     /// </summary>
     public class RuleTests
     {
@@ -60,42 +59,6 @@ namespace TellaVik.Tests
                 o.Input.SetDrawing(false);
                 o.Mouse("OnMouseDown", MouseButtons.Right, new Point(10, 10));
                 Assert.Equal(2, o.Canvas.Shapes.Count);
-            }
-        }
-
-        [Fact]
-        public void IconMovesUnderFivePixelsAreClicksAndDragsEndOnScreen()
-        {
-            using (Overlay o = new Overlay(false))
-            {
-                Control icon = (Control)Overlay.Get(o.Toolbar, "iconButton");
-                MouseEventArgs left = new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0);
-                o.Toolbar.SetExpanded(true);
-                Point start = o.Toolbar.Location;
-                Cursor.Position = new Point(600, 400);
-                Overlay.Call(o.Toolbar, "IconMouseDown", icon, left);
-                Cursor.Position = new Point(604, 396);
-                Overlay.Call(o.Toolbar, "IconMouseMove", icon, left);
-                Overlay.Call(o.Toolbar, "IconMouseUp", icon, left);
-                Assert.Equal(start, o.Toolbar.Location);
-                Assert.False(o.Toolbar.Expanded);
-
-                Cursor.Position = new Point(600, 400);
-                Overlay.Call(o.Toolbar, "IconMouseDown", icon, left);
-                Cursor.Position = new Point(595, 400);
-                Overlay.Call(o.Toolbar, "IconMouseMove", icon, left);
-                Assert.Equal(new Point(start.X - 5, start.Y), o.Toolbar.Location);
-                Cursor.Position = new Point(0, 0);
-                Overlay.Call(o.Toolbar, "IconMouseMove", icon, left);
-                Overlay.Call(o.Toolbar, "IconMouseUp", icon, left);
-                Assert.Equal(Point.Empty, o.Toolbar.Location);
-                Assert.False(o.Toolbar.Expanded);
-
-                Rectangle screen = Native.VirtualScreen();
-                o.Toolbar.Location = new Point(5000, 5000);
-                o.Toolbar.KeepOnScreen();
-                Assert.Equal(new Point(screen.Right - o.Toolbar.Width, screen.Bottom - o.Toolbar.Height),
-                    o.Toolbar.Location);
             }
         }
     }
