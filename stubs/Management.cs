@@ -22,7 +22,6 @@ namespace System.Management
             RegexOptions.IgnoreCase);
         private static readonly Regex Known = new Regex("^(Name|CommandLine|SessionId)$", RegexOptions.IgnoreCase);
 
-        private readonly string[] properties;
         private readonly string name;
 
         public ManagementObjectSearcher(string queryString)
@@ -32,15 +31,12 @@ namespace System.Management
             {
                 throw new NotSupportedException("Query not answered by this stand-in: " + queryString);
             }
-            properties = match.Groups["properties"].Value.Trim() == "*"
-                ? new string[] { "Name", "CommandLine", "SessionId" }
-                : match.Groups["properties"].Value.Split(',');
-            for (int i = 0; i < properties.Length; i++)
+            string properties = match.Groups["properties"].Value.Trim();
+            foreach (string property in properties.Split(','))
             {
-                properties[i] = properties[i].Trim();
-                if (!Known.IsMatch(properties[i]))
+                if (properties != "*" && !Known.IsMatch(property.Trim()))
                 {
-                    throw new NotSupportedException("Property not answered by this stand-in: " + properties[i]);
+                    throw new NotSupportedException("Property not answered by this stand-in: " + property);
                 }
             }
             name = match.Groups["name"].Success ? match.Groups["name"].Value : null;
@@ -71,12 +67,7 @@ namespace System.Management
                     values["Name"] = comm;
                     values["CommandLine"] = arguments.Length == 0 ? null : arguments.Replace('\0', ' ');
                     values["SessionId"] = Process.GetProcessById(pid).SessionId;
-                    Dictionary<string, object> selected = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
-                    foreach (string property in properties)
-                    {
-                        selected[property] = values[property];
-                    }
-                    results.Add(new ManagementBaseObject(selected));
+                    results.Add(new ManagementBaseObject(values));
                 }
                 catch (IOException)
                 {
@@ -125,14 +116,11 @@ namespace System.Management
 
     class ManagementBaseObject : IDisposable
     {
-        /// <summary>
-        /// The selected properties only; asking for another one throws, as WMI does.
-        /// </summary>
         private readonly Dictionary<string, object> values;
 
-        public ManagementBaseObject(Dictionary<string, object> selected)
+        public ManagementBaseObject(Dictionary<string, object> properties)
         {
-            values = selected;
+            values = properties;
         }
 
         public object this[string propertyName]

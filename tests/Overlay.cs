@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Drawing;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -55,35 +56,31 @@ namespace TellaVik.Tests
 
         public Button Button(string text)
         {
-            Control row = (Control)Get(Toolbar, "tools");
-            foreach (Control control in row.Controls)
-            {
-                if (control.Text == text)
-                {
-                    return (Button)control;
-                }
-            }
-            throw new ArgumentException(text);
+            return Find(text, Color.Empty);
         }
 
-        public Button ColorButton(System.Drawing.Color color)
+        public Button ColorButton(Color color)
         {
-            Control row = (Control)Get(Toolbar, "tools");
-            foreach (Control control in row.Controls)
+            return Find("", color);
+        }
+
+        private Button Find(string text, Color color)
+        {
+            foreach (Control control in ((Control)Get(Toolbar, "tools")).Controls)
             {
-                if (control.Text == "" && control.BackColor == color)
+                if (control.Text == text && (color.IsEmpty || control.BackColor == color))
                 {
                     return (Button)control;
                 }
             }
-            throw new ArgumentException(color.Name);
+            throw new ArgumentException(text + color.Name);
         }
 
         /// <summary>
         /// Presses, moves and releases the left button on the input window, through its own
         /// handlers.
         /// </summary>
-        public void Drag(params System.Drawing.Point[] points)
+        public void Drag(params Point[] points)
         {
             Mouse("OnMouseDown", MouseButtons.Left, points[0]);
             for (int i = 1; i < points.Length; i++)
@@ -96,13 +93,13 @@ namespace TellaVik.Tests
         /// <summary>
         /// Puts the cursor at a screen point and runs one of the toolbar's icon mouse handlers.
         /// </summary>
-        public void Icon(string handler, System.Drawing.Point cursor)
+        public void Icon(string handler, Point cursor)
         {
             Cursor.Position = cursor;
             Call(Toolbar, handler, Get(Toolbar, "iconButton"), new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0));
         }
 
-        public void Mouse(string handler, MouseButtons button, System.Drawing.Point at)
+        public void Mouse(string handler, MouseButtons button, Point at)
         {
             Call(Input, handler, new MouseEventArgs(button, 1, at.X, at.Y, 0));
         }
