@@ -581,6 +581,10 @@ namespace TellaVik
         private Point dragStartCursor;
         private Point dragStartLocation;
         private bool dragging;
+        /// <summary>
+        /// Made once, so that UpdateLabels does not leave a new font behind on every call.
+        /// </summary>
+        private readonly Font boldFont;
         public Action HideRequested;
 
         public ToolbarForm(InputForm inputForm)
@@ -595,6 +599,7 @@ namespace TellaVik
             BackColor = Color.White;
             Padding = new Padding(1);
             Font = new Font("Segoe UI", 9f);
+            boldFont = new Font(Font, FontStyle.Bold);
 
             // A horizontal row holding the icon and then the tool panel; with AutoSize the form
             // shrinks to the icon alone when collapsed.
@@ -763,11 +768,11 @@ namespace TellaVik
         {
             iconButton.BackColor = input.Drawing ? DrawColor : MouseColor;
             modeButton.Text = input.Drawing ? "Рисую" : "Мышь";
-            modeButton.Font = new Font(Font, FontStyle.Bold);
+            modeButton.Font = boldFont;
             for (int i = 0; i < toolButtons.Count; i++)
             {
                 bool active = input.Drawing && toolKinds[i] == input.CurrentTool;
-                toolButtons[i].Font = new Font(Font, active ? FontStyle.Bold : FontStyle.Regular);
+                toolButtons[i].Font = active ? boldFont : Font;
                 toolButtons[i].BackColor = active ? Color.LightSkyBlue : SystemColors.Control;
             }
         }

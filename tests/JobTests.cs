@@ -110,6 +110,11 @@ namespace TellaVik.Tests
                             o.Button(name).BackColor);
                     }
                 }
+                // Each update reuses the one bold font rather than leaving new ones behind.
+                Font bold = o.Button("Перо").Font;
+                o.Toolbar.UpdateLabels();
+                Assert.True(bold.Bold);
+                Assert.Same(bold, o.Button("Перо").Font);
             }
         }
 
