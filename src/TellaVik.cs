@@ -35,22 +35,22 @@ namespace TellaVik
         public const int WS_EX_TOOLWINDOW = 0x00000080;
         public const int WS_EX_LAYERED = 0x00080000;
 
-        [DllImport("user32.dll", EntryPoint = "GetWindowLong")]
+        [DllImport("user32.dll")]
         public static extern int GetWindowLong(IntPtr hWnd, int index);
 
-        [DllImport("user32.dll", EntryPoint = "SetWindowLong")]
+        [DllImport("user32.dll")]
         public static extern int SetWindowLong(IntPtr hWnd, int index, int value);
 
-        [DllImport("user32.dll", EntryPoint = "SetProcessDPIAware")]
+        [DllImport("user32.dll")]
         public static extern bool SetProcessDPIAware();
 
-        [DllImport("user32.dll", EntryPoint = "GetSystemMetrics")]
+        [DllImport("user32.dll")]
         public static extern int GetSystemMetrics(int index);
 
-        [DllImport("user32.dll", EntryPoint = "GetForegroundWindow")]
+        [DllImport("user32.dll")]
         public static extern IntPtr GetForegroundWindow();
 
-        [DllImport("user32.dll", EntryPoint = "GetWindowThreadProcessId")]
+        [DllImport("user32.dll")]
         public static extern uint GetWindowThreadProcessId(IntPtr hWnd, out uint processId);
 
         /// <summary>
