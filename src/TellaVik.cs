@@ -916,10 +916,9 @@ namespace TellaVik
         /// </summary>
         private static bool ProbeSession()
         {
-            int mine;
             try
             {
-                mine = Process.GetCurrentProcess().SessionId;
+                int mine = Process.GetCurrentProcess().SessionId;
                 using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(
                     "SELECT CommandLine, SessionId FROM Win32_Process WHERE Name='rustdesk.exe'"))
                 using (ManagementObjectCollection results = searcher.Get())
